@@ -1,0 +1,5 @@
+namespace evveZo.Desktop;
+
+internal static partial class SmokeChecks
+{
+}
