@@ -14,9 +14,11 @@ internal interface ISecretProtector {
     byte[] Unprotect(byte[] data);
 }
 
-internal enum WindowKind { Wallpaper, Tray, Dock, Widget, Card, Menu }
+internal enum WindowKind { Wallpaper, Tray, Dock, Widget, Card, Menu, Hidden = Wallpaper, Popup = Tray }
 internal enum NotchEdge { Top, Bottom, Left, Right }
 
 internal enum MediaSource { Local, System, SpotifyAccount }
 internal enum MediaStatus { Stopped, Paused, Playing }
 internal enum SpotifyOutcome { Ok, NotLinked, Expired, PremiumRequired, Forbidden, NoDevice, RateLimited, Failed }
+
+internal sealed record ClipboardCapture(string Text, string AppName, string AppKey);

@@ -269,7 +269,7 @@ internal sealed class AnonymousClient : IDisposable
     // enforces the 32 KiB limit instead.
     if (response.Content.Headers.ContentType?.MediaType != "application/json" || response.Content.Headers.ContentLength > 32 * 1024)
       throw new HttpRequestException("Invalid response");
-    await using var stream = await response.Content.ReadAsStreamAsync(deadline.Token);
+    using var stream = await response.Content.ReadAsStreamAsync(deadline.Token);
     using var buffer = new MemoryStream();
     byte[] bytes = new byte[4096];
     int read;

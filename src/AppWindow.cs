@@ -152,7 +152,7 @@ internal class AppWindow : Form
         {
             Context.ShowTray();
             // A nonzero result tells the sender that the tray window handled the activation.
-            message.Result = 1;
+            message.Result = (nint)1;
             return;
         }
         base.WndProc(ref message);

@@ -1,4 +1,5 @@
 using System.Text;
+using DisplaySurface = evveZo.Desktop.WindowKind;
 using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
 
@@ -225,7 +226,7 @@ internal sealed class DesktopAudit : IDisposable
             await window.Browser.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Jpeg, image);
             if (!Active || stop.IsCancellationRequested || image.Length is <= 0 or > 33_554_432) return false;
             image.Position = 0;
-            await using FileStream file = new(pendingPath, FileMode.CreateNew, FileAccess.Write, FileShare.Read);
+            using FileStream file = new(pendingPath, FileMode.CreateNew, FileAccess.Write, FileShare.Read);
             created = true;
             await image.CopyToAsync(file, stop.Token);
             if (!Active || stop.IsCancellationRequested) return false;
@@ -421,7 +422,7 @@ true
     {
         try
         {
-            await using FileStream image = new(path, FileMode.CreateNew, FileAccess.Write, FileShare.Read);
+            using FileStream image = new(path, FileMode.CreateNew, FileAccess.Write, FileShare.Read);
             await window.Browser.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Jpeg, image);
             return true;
         }

@@ -47,7 +47,7 @@ internal sealed class NoticeClient : IDisposable {
         if (response.Content.Headers.ContentType?.MediaType != "application/json"
             || response.Content.Headers.ContentLength is > 32768)
             throw new InvalidDataException("Ungültige Nachrichtenantwort.");
-        await using Stream source = await response.Content.ReadAsStreamAsync(cancellation);
+        using Stream source = await response.Content.ReadAsStreamAsync(cancellation);
         using var output = new MemoryStream();
         var buffer = new byte[4096]; int count;
         while ((count = await source.ReadAsync(buffer, cancellation)) != 0) {

@@ -203,3 +203,12 @@ internal static class Program
     internal static readonly uint ActivationMessage =
         NativeMethods.RegisterWindowMessage("evveZo.Desktop.Activate.v1");
 }
+
+internal sealed class NativePreferences
+{
+    public int Monitor { get; set; }
+    public string? MonitorDeviceName { get; set; }
+    public string Scene { get; set; } = "valley";
+    public bool HideDesktopIcons { get; set; } = true;
+    public bool AutomaticUpdates { get; set; } = true;
+}

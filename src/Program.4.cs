@@ -122,12 +122,3 @@ internal static class Program
         catch { }
     }
 }
-
-internal sealed class NativePreferences
-{
-    public int Monitor { get; set; }
-    public string? MonitorDeviceName { get; set; }
-    public string Scene { get; set; } = "valley";
-    public bool HideDesktopIcons { get; set; } = true;
-    public bool AutomaticUpdates { get; set; } = true;
-}

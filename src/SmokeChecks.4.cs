@@ -22,7 +22,7 @@ internal static class SmokeChecks
         try
         {
             result["executablePath"] = Environment.ProcessPath;
-            await using (var executable = File.OpenRead(Environment.ProcessPath!))
+            using (var executable = File.OpenRead(Environment.ProcessPath!))
                 result["executableSha256"] = Convert.ToHexString(await SHA256.HashDataAsync(executable));
             await Task.Delay(1600);
             context.ShowTray();
@@ -203,10 +203,10 @@ internal static class SmokeChecks
             // The second launcher points to a file that existed when it was added and is deleted
             // right after. The launcher check below then expects exactly two cards, one of them
             // marked missing.
-            context.Launchers.Add(new { path = Environment.ProcessPath });
+            context.Launchers.Add([Environment.ProcessPath!]);
             var missingExecutable = Path.Combine(Program.DataDirectory, "Nicht mehr vorhanden.exe");
             File.Copy(Environment.ProcessPath!, missingExecutable);
-            context.Launchers.Add(new { path = missingExecutable });
+            context.Launchers.Add([missingExecutable]);
             File.Delete(missingExecutable);
             context.Flyout.Hide();
             if (!context.UpdateIdle())

@@ -75,7 +75,7 @@ internal static class TempuruChecks
                 string shotPath = Path.Combine(Path.GetDirectoryName(output)!, $"tempuru-native-{shot}.png");
                 // CreateNew throws if a screenshot from an earlier run is still there, so the
                 // output folder must start empty.
-                await using (FileStream stream = new(shotPath, FileMode.CreateNew, FileAccess.Write)) await main.Browser.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, stream);
+                using (FileStream stream = new(shotPath, FileMode.CreateNew, FileAccess.Write)) await main.Browser.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, stream);
                 if (shot == 0) await Task.Delay(2000);
             }
             // Rounds down to a 1,440,000 ms boundary and adds 1,200,000. For now = 3,000,000:
@@ -95,7 +95,7 @@ internal static class TempuruChecks
                 // Each monitor must match the first one exactly: the camera JSON text byte for
                 // byte, and the aspect as an exact double.
                 if (views.Count > 1 && (value.GetProperty("camera").GetRawText() != views[0].GetProperty("camera").GetRawText() || value.GetProperty("aspect").GetDouble() != views[0].GetProperty("aspect").GetDouble())) throw new Exception("Monitors disagree on camera or lens.");
-                await using FileStream stream = new(Path.Combine(Path.GetDirectoryName(output)!, $"panorama-monitor-{index++}.png"), FileMode.CreateNew, FileAccess.Write);
+                using FileStream stream = new(Path.Combine(Path.GetDirectoryName(output)!, $"panorama-monitor-{index++}.png"), FileMode.CreateNew, FileAccess.Write);
                 await window.Browser.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, stream);
             }
             report["panoramaViews"] = views;
@@ -116,7 +116,7 @@ internal static class TempuruChecks
                 // click impulse.
                 if (!value.GetProperty("gpu").GetBoolean() || !value.GetProperty("linked").GetBoolean() || value.GetProperty("workerFailed").GetBoolean() || value.GetProperty("samples").GetInt32() < 1 || !value.GetProperty("clickAccepted").GetBoolean() || value.GetProperty("impulses").GetInt32() < 1) throw new Exception("Valley shader, SOMA worker or click response failed.");
                 await Task.Delay(500);
-                await using FileStream stream = new(Path.Combine(Path.GetDirectoryName(output)!, $"valley-soma-monitor-{index++}.png"), FileMode.CreateNew, FileAccess.Write);
+                using FileStream stream = new(Path.Combine(Path.GetDirectoryName(output)!, $"valley-soma-monitor-{index++}.png"), FileMode.CreateNew, FileAccess.Write);
                 await window.Browser.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, stream);
             }
             await Task.Delay(3500);
@@ -233,7 +233,7 @@ internal static class TempuruGateway
             // be JSON, and the media type must match exactly.
             string expected = path.EndsWith(".png") ? "image/png" : path.EndsWith(".jpg") ? "image/jpeg" : path.EndsWith(".bin") ? "application/octet-stream" : "application/json";
             if (type != expected) throw new IOException("Invalid response type.");
-            await using Stream stream = await response.Content.ReadAsStreamAsync();
+            using Stream stream = await response.Content.ReadAsStreamAsync();
             using MemoryStream buffer = new();
             var chunk = new byte[32_768];
             using CancellationTokenSource deadline = new(TimeSpan.FromSeconds(12));

@@ -55,7 +55,7 @@ internal static class UpdateFiles
         // length is never read in full.
         if (((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0) || new FileInfo(path).Length != update.Package.Bytes)
             throw new InvalidDataException("Updategröße stimmt nicht.");
-        await using (var file = File.OpenRead(path))
+        using (var file = File.OpenRead(path))
             if (!Convert.ToHexString(await SHA256.HashDataAsync(file, cancellation)).Equals(update.Package.Sha256, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Update-Prüfsumme stimmt nicht.");
         using (var reader = new BinaryReader(File.OpenRead(path)))

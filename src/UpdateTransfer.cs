@@ -47,8 +47,8 @@ internal static class UpdateTransfer
             // still enforces the size.
             if (response.Content.Headers.ContentLength is { } size && size != package.Bytes) throw new InvalidDataException("Updategröße stimmt nicht.");
             string temporary = Path.Combine(update.Directory, "download.part");
-            await using (var source = await response.Content.ReadAsStreamAsync(timeout.Token))
-            await using (var destination = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true))
+            using (var source = await response.Content.ReadAsStreamAsync(timeout.Token))
+            using (var destination = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true))
             {
                 byte[] buffer = new byte[64 * 1024]; long total = 0; int bytes;
                 while ((bytes = await source.ReadAsync(buffer, timeout.Token)) > 0)

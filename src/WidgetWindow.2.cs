@@ -6,4 +6,7 @@ internal sealed class WidgetWindow : AppWindow {
     /// The fixed, lowercase widget kind names.
     /// </summary>
     internal static readonly string[] Kinds = ["audio", "notes", "launcher"];
+
+    internal WidgetWindow(DesktopContext context, string kind)
+        : base(context, WindowKind.Widget, "/widgets.html?kind=" + kind, new Size(360, 480)) => Kind = kind;
 }

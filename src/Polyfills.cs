@@ -1,0 +1,70 @@
+// Newer .NET members that the Polyfill package does not bring to net48 (or brings in a form that
+// names the Mono runtime as the program), as C# 14 extension members so that the calling lines
+// stay as written.
+using System.Diagnostics;
+using System.Net;
+using System.Reflection;
+
+namespace evveZo.Desktop
+{
+    internal static class NetPolyfills
+    {
+        extension(Environment)
+        {
+            internal static int ProcessId => Process.GetCurrentProcess().Id;
+
+            /// <summary>
+            /// The program's own file. Under Mono the process is the runtime, so the entry assembly
+            /// names the program instead.
+            /// </summary>
+            internal static string? ProcessPath => Type.GetType("Mono.Runtime") is null
+                ? Process.GetCurrentProcess().MainModule?.FileName
+                : Assembly.GetEntryAssembly()?.Location;
+
+            internal static long TickCount64 => Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency;
+        }
+
+        extension(double)
+        {
+            internal static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
+        }
+
+        extension(DecompressionMethods)
+        {
+            internal static DecompressionMethods All => DecompressionMethods.GZip | DecompressionMethods.Deflate;
+        }
+
+        extension(Application)
+        {
+            /// <summary>net48 reads its DPI awareness from the application manifest.</summary>
+            internal static bool SetHighDpiMode(HighDpiMode mode) => false;
+        }
+
+        extension(Stream stream)
+        {
+            internal ValueTask DisposeAsync()
+            {
+                stream.Dispose();
+                return default;
+            }
+        }
+    }
+}
+
+namespace System.Windows.Forms
+{
+    internal enum HighDpiMode { Unaware, SystemAware, PerMonitor, PerMonitorV2, DpiUnawareGdiScaled }
+}
+
+namespace System.Collections.Generic
+{
+    /// <summary>A read-only view of a set; a HashSet converts to it.</summary>
+    internal sealed class IReadOnlySet<T>(HashSet<T> set) : IReadOnlyCollection<T>
+    {
+        public int Count => set.Count;
+        public bool Contains(T item) => set.Contains(item);
+        public IEnumerator<T> GetEnumerator() => set.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public static implicit operator IReadOnlySet<T>(HashSet<T> set) => new(set);
+    }
+}
