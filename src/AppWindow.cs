@@ -18,7 +18,7 @@ namespace evveZo.Desktop;
 /// Borderless WebView2 host for one page; the window kind decides activation, taskbar presence,
 /// click-through and whether it can be reparented onto the desktop.
 /// </summary>
-internal class AppWindow : Form
+internal partial class AppWindow : Form
 {
     private const int GwlStyle = -16;
     private const int GwlExStyle = -20;

@@ -51,7 +51,7 @@ internal sealed class DesktopIconLease(string directory) : IDisposable
                 RestoreExpiredLocked();
                 // The start time is stored together with the PID, because a PID alone can be
                 // reused by an unrelated later process.
-                var record=new IconRecovery(Environment.ProcessId,Process.GetCurrentProcess().StartTime.ToUniversalTime().Ticks,NativeMethods.IsWindowVisible(icons));
+                var record=new IconRecovery(Environment.ProcessId,Process.GetCurrentProcess().StartedTicks,NativeMethods.IsWindowVisible(icons));
                 var path=Path.Combine(directory,"desktop-icons-"+Guid.NewGuid().ToString("N")+".json");
                 var temp=path+".tmp";
                 // Writing to a temp file and then moving it means readers never see a partly
@@ -137,7 +137,7 @@ internal sealed class DesktopIconLease(string directory) : IDisposable
     {
         try {
             using var parent=Process.GetProcessById(record.ParentId);
-            if(parent.StartTime.ToUniversalTime().Ticks==record.ParentStarted) {
+            if(parent.StartedTicks==record.ParentStarted) {
                 ready();
                 // Normally the guardian exits after one restore. On an unexpected
                 // startup failure, do not preserve an otherwise orphaned loop.
@@ -153,7 +153,7 @@ internal sealed class DesktopIconLease(string directory) : IDisposable
     }
     internal static bool ParentAlive(IconRecovery record)
     {
-        try { using var parent=Process.GetProcessById(record.ParentId); return !parent.HasExited&&parent.StartTime.ToUniversalTime().Ticks==record.ParentStarted; }
+        try { using var parent=Process.GetProcessById(record.ParentId); return !parent.HasExited&&parent.StartedTicks==record.ParentStarted; }
         catch(ArgumentException) { return false; }
         catch(InvalidOperationException) { return false; }
         catch(System.ComponentModel.Win32Exception) { return true; }

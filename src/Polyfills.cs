@@ -24,6 +24,18 @@ namespace evveZo.Desktop
             internal static long TickCount64 => Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency;
         }
 
+        extension(Process process)
+        {
+            /// <summary>
+            /// The start time in UTC ticks. Mono derives StartTime from the uptime at each call, so
+            /// it differs between calls; there it is read from the kernel's start tick and boot time.
+            /// </summary>
+            internal long StartedTicks => Type.GetType("Mono.Runtime") is null || !File.Exists($"/proc/{process.Id}/stat")
+                ? process.StartTime.ToUniversalTime().Ticks
+                : DateTimeOffset.FromUnixTimeSeconds(long.Parse(File.ReadAllLines("/proc/stat").First(line => line.StartsWith("btime ")).Substring(6))).UtcTicks
+                    + long.Parse(File.ReadAllText($"/proc/{process.Id}/stat").Split(')').Last().Split(' ')[20]) * TimeSpan.TicksPerSecond / 100;
+        }
+
         extension(double)
         {
             internal static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);

@@ -34,7 +34,7 @@ internal sealed class UpdateHandoff : IDisposable {
 		start.ArgumentList.Add(Environment.ProcessId.ToString());
 		// The start time lets the helper tell this process apart from a later process that reuses
 		// the PID.
-		start.ArgumentList.Add(Process.GetCurrentProcess().StartTime.ToUniversalTime().Ticks.ToString());
+		start.ArgumentList.Add(Process.GetCurrentProcess().StartedTicks.ToString());
 		start.ArgumentList.Add(update.Directory);
 		var helper = Process.Start(start) ?? throw new IOException("Updatevorbereitung konnte nicht starten.");
 		var handoff = new UpdateHandoff(update, helper);
@@ -117,7 +117,7 @@ internal sealed class UpdateHandoff : IDisposable {
 			using var process = Process.GetProcessById(pid);
 			// Both the ticks and the executable path must match, so the helper waits only on the
 			// installed app that launched it.
-			if(process.StartTime.ToUniversalTime().Ticks != startedTicks
+			if(process.StartedTicks != startedTicks
 				|| !UpdateFiles.PathEquals(process.MainModule!.FileName, UpdateFiles.InstalledExe))
 				return true;
 			UpdateFiles.Verify(update, CancellationToken.None).GetAwaiter().GetResult();
