@@ -166,17 +166,17 @@ internal sealed class DesktopContext : ApplicationContext
                 }
                 catch (Exception ex) { Program.Log(ex); }
             }
-            if (Program.PointerAuditOutput is not null)
+            if (Program.PointerAuditOutput is not null || Program.LiveCaptureOutput is not null)
             {
                 try
                 {
-                    desktopAudit = new(this, Program.PointerAuditOutput);
+                    desktopAudit = new(this, Program.PointerAuditOutput ?? Program.LiveCaptureOutput, Program.LiveCaptureOutput is not null);
                     desktopAudit.Start();
                 }
                 catch (Exception ex) { Program.Log(ex); }
             }
             updater.Start();
-            if (Program.TestMode) await SmokeChecks.Run(this);
+            if (Program.TestMode) await (Program.TempuruTest ? TempuruChecks.Run(this) : SmokeChecks.Run(this));
         }
         catch (Exception ex)
         {

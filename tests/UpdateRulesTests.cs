@@ -1,0 +1,41 @@
+using System.Text;
+
+namespace evveZo.Desktop.Tests;
+
+public class UpdateRulesTests
+{
+    private static byte[] Description(string body) => Encoding.UTF8.GetBytes(body);
+
+    private const string Hash = "0123456789abcdef0123456789abcdef0123456789abcdef0123456789abcdef";
+
+    [Fact]
+    public void DescriptionTakesOnlyTheStrictForm()
+    {
+        var package = UpdatePackage.Parse(Description($$"""{"version":"1.2.0","file":"evveZo-Worlds-1.2.0-Setup.exe","bytes":4096,"sha256":"{{Hash}}"}"""));
+        Assert.Equal(new Version(1, 2, 0), package.ParsedVersion);
+        Assert.Equal("https://updates.example/downloads/evveZo-Worlds-1.2.0-Setup.exe", package.DownloadUrl.ToString());
+        foreach (var body in new[]
+        {
+            // An extra key, a file name that does not repeat the version, a leading zero, an
+            // upper-case hash, a size below 4096 and one above 256 MiB.
+            $$"""{"version":"1.2.0","file":"evveZo-Worlds-1.2.0-Setup.exe","bytes":4096,"sha256":"{{Hash}}","x":1}""",
+            $$"""{"version":"1.2.0","file":"evveZo-Worlds-1.3.0-Setup.exe","bytes":4096,"sha256":"{{Hash}}"}""",
+            $$"""{"version":"1.02.0","file":"evveZo-Worlds-1.02.0-Setup.exe","bytes":4096,"sha256":"{{Hash}}"}""",
+            $$"""{"version":"1.2.0","file":"evveZo-Worlds-1.2.0-Setup.exe","bytes":4096,"sha256":"{{Hash.ToUpperInvariant()}}"}""",
+            $$"""{"version":"1.2.0","file":"evveZo-Worlds-1.2.0-Setup.exe","bytes":4095,"sha256":"{{Hash}}"}""",
+            $$"""{"version":"1.2.0","file":"evveZo-Worlds-1.2.0-Setup.exe","bytes":268435457,"sha256":"{{Hash}}"}""",
+        })
+            Assert.Throws<InvalidDataException>(() => UpdatePackage.Parse(Description(body)));
+        Assert.Throws<InvalidDataException>(() => UpdatePackage.Parse(new byte[4097]));
+    }
+
+    [Fact]
+    public void VersionCompareCountsAMissingBuildAsZero()
+    {
+        var package = new UpdatePackage("1.2.0", "evveZo-Worlds-1.2.0-Setup.exe", 4096, Hash);
+        Assert.False(package.IsNewerThan(new Version(1, 2)));
+        Assert.False(package.IsNewerThan(new Version(1, 2, 0, 7)));
+        Assert.True(package.IsNewerThan(new Version(1, 1, 9)));
+        Assert.False(package.IsNewerThan(new Version(1, 10, 0)));
+    }
+}
