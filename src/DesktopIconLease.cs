@@ -141,7 +141,7 @@ internal sealed class DesktopIconLease(string directory) : IDisposable
                 ready();
                 // Normally the guardian exits after one restore. On an unexpected
                 // startup failure, do not preserve an otherwise orphaned loop.
-                while(!parent.WaitForExit(250)) {
+                while(!parent.AwaitExit(250)) {
                     // The loop ends early once the record file is deleted, for example after a
                     // normal restore, so the guardian does not wait out the whole parent lifetime.
                     if (leaseActive is not null && !leaseActive())break;

@@ -9,6 +9,8 @@ namespace evveZo.Desktop
 {
     internal static class NetPolyfills
     {
+        private static readonly bool OnMono = Type.GetType("Mono.Runtime") is not null;
+
         extension(Environment)
         {
             internal static int ProcessId => Process.GetCurrentProcess().Id;
@@ -17,7 +19,7 @@ namespace evveZo.Desktop
             /// The program's own file. Under Mono the process is the runtime, so the entry assembly
             /// names the program instead.
             /// </summary>
-            internal static string? ProcessPath => Type.GetType("Mono.Runtime") is null
+            internal static string? ProcessPath => !OnMono
                 ? Process.GetCurrentProcess().MainModule?.FileName
                 : Assembly.GetEntryAssembly()?.Location;
 
@@ -30,10 +32,26 @@ namespace evveZo.Desktop
             /// The start time in UTC ticks. Mono derives StartTime from the uptime at each call, so
             /// it differs between calls; there it is read from the kernel's start tick and boot time.
             /// </summary>
-            internal long StartedTicks => Type.GetType("Mono.Runtime") is null || !File.Exists($"/proc/{process.Id}/stat")
+            internal long StartedTicks => !OnMono || !File.Exists($"/proc/{process.Id}/stat")
                 ? process.StartTime.ToUniversalTime().Ticks
                 : DateTimeOffset.FromUnixTimeSeconds(long.Parse(File.ReadAllLines("/proc/stat").First(line => line.StartsWith("btime ")).Substring(6))).UtcTicks
                     + long.Parse(File.ReadAllText($"/proc/{process.Id}/stat").Split(')').Last().Split(' ')[20]) * TimeSpan.TicksPerSecond / 100;
+
+            /// <summary>
+            /// Waits for the exit of a process that need not be this one's child. Mono's WaitForExit
+            /// returns at once for such a process, so there HasExited is polled.
+            /// </summary>
+            internal bool AwaitExit(int milliseconds = Timeout.Infinite)
+            {
+                if (!OnMono) return process.WaitForExit(milliseconds);
+                var deadline = Environment.TickCount64 + milliseconds;
+                while (!process.HasExited)
+                {
+                    if (milliseconds != Timeout.Infinite && Environment.TickCount64 >= deadline) return false;
+                    Thread.Sleep(25);
+                }
+                return true;
+            }
         }
 
         extension(double)

@@ -122,7 +122,7 @@ internal sealed class UpdateHandoff : IDisposable {
 				return true;
 			UpdateFiles.Verify(update, CancellationToken.None).GetAwaiter().GetResult();
 			File.WriteAllText(Path.Combine(directory, "ready"), "ready");
-			process.WaitForExit();
+			process.AwaitExit();
 			// Set only after the app has exited, so a later failure restarts the app only when it
 			// is no longer running.
 			helperStarted = true;

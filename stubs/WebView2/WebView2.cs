@@ -251,7 +251,11 @@ namespace Microsoft.Web.WebView2.WinForms
     public class WebView2 : Control
     {
         private readonly Label address = new() { Dock = DockStyle.Top, Height = 20, Text = "about:blank" };
-        private readonly TextBox transcript = new() { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
+        private readonly TextBox transcript = new()
+        {
+            Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical,
+            BackColor = SystemColors.Window, ForeColor = SystemColors.WindowText
+        };
         private readonly TextBox input = new() { Dock = DockStyle.Bottom };
 
         public WebView2()
