@@ -5,7 +5,7 @@ public class StartTests
     [Fact]
     public void StartShowsEveryPageWithItsStateAndTheTrayQuitEndsIt()
     {
-        using var desktop = new RunningDesktop(new { HideDesktopIcons = false });
+        using var desktop = new RunningDesktop();
         foreach (var page in new[] { "/index.html?wallpaper=1", "/dock.html", "/tray.html" })
             Assert.Equal("valley", desktop.LastSent(page, "native-state").GetProperty("scene").GetString());
         Assert.Equal(Screen.AllScreens.Length, desktop.Context.Wallpapers.Count);

@@ -1,0 +1,67 @@
+using System.Diagnostics;
+using System.Text.Json;
+
+namespace evveZo.Desktop.Tests;
+
+/// <summary>
+/// The built program run under Mono as its own process, with HOME in a fresh folder (so its data
+/// folder and Mono's registry are its own) and its pages driven through the WebView2 stand-in's
+/// inbox.
+/// </summary>
+internal sealed class ProgramProcess : IDisposable
+{
+    internal static readonly string Built = Path.Combine(Path.GetDirectoryName(typeof(ProgramProcess).Assembly.Location)!, "evveZo Worlds.exe");
+    private readonly Process process;
+    internal TestFolder Home { get; }
+    internal string Inbox => Home.File("inbox");
+    internal string Transcript => Home.File("transcript");
+    internal string DataDirectory => Path.Combine(Home.Path, ".local", "share", "evveZo", "Desktop");
+
+    internal ProgramProcess(string executable, TestFolder home, params string[] arguments)
+    {
+        Home = home;
+        File.AppendAllText(Inbox, "");
+        var start = new ProcessStartInfo("mono") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        start.Arguments = string.Join(" ", new[] { executable }.Concat(arguments).Select(argument => "\"" + argument + "\""));
+        start.EnvironmentVariables["HOME"] = home.Path;
+        start.EnvironmentVariables.Remove("XDG_DATA_HOME");
+        start.EnvironmentVariables["WEBVIEW2_STANDIN_INBOX"] = Inbox;
+        start.EnvironmentVariables["WEBVIEW2_STANDIN_LOG"] = Transcript;
+        process = Process.Start(start)!;
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+    }
+
+    internal bool Exited(int milliseconds) => process.WaitForExit(milliseconds);
+
+    internal int ExitCode => process.ExitCode;
+
+    /// <summary>A message from the page at this path, as its window would raise it.</summary>
+    internal void Page(string page, object message, params string[] files) =>
+        File.AppendAllText(Inbox, string.Join("\t", new[] { page, JsonSerializer.Serialize(message) }.Concat(files)) + "\n");
+
+    internal JsonElement? LastSent(string page, string type) =>
+        File.Exists(Transcript)
+            ? File.ReadAllLines(Transcript).Select(line => line.Split('\t'))
+                .Where(parts => parts.Length == 3 && parts[0] == page && parts[1] == "to-page")
+                .Select(parts => JsonDocument.Parse(parts[2]).RootElement)
+                .LastOrDefault(message => message.GetProperty("type").GetString() == type) is { ValueKind: JsonValueKind.Object } found ? found : null
+            : null;
+
+    internal JsonElement Await(string page, string type, Func<JsonElement, bool> condition, int seconds = 30)
+    {
+        JsonElement? found = null;
+        RunningDesktop.Until(() => (found = LastSent(page, type)) is { } message && condition(message), seconds);
+        return found!.Value;
+    }
+
+    public void Dispose()
+    {
+        if (!process.HasExited)
+        {
+            process.Kill();
+            process.WaitForExit(5000);
+        }
+        process.Dispose();
+    }
+}
