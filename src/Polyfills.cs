@@ -38,6 +38,14 @@ namespace evveZo.Desktop
                     + long.Parse(File.ReadAllText($"/proc/{process.Id}/stat").Split(')').Last().Split(' ')[20]) * TimeSpan.TicksPerSecond / 100;
 
             /// <summary>
+            /// The program file the process runs. Under Mono the main module is the runtime, so the
+            /// program is the first argument after the runtime's own options.
+            /// </summary>
+            internal string? MainFile => !OnMono || !File.Exists($"/proc/{process.Id}/cmdline")
+                ? process.MainModule?.FileName
+                : File.ReadAllText($"/proc/{process.Id}/cmdline").Split('\0').Skip(1).FirstOrDefault(argument => !argument.StartsWith("-"));
+
+            /// <summary>
             /// Waits for the exit of a process that need not be this one's child. Mono's WaitForExit
             /// returns at once for such a process, so there HasExited is polled.
             /// </summary>

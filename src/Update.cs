@@ -40,7 +40,7 @@ internal sealed record UpdatePackage(string Version, string File, long Bytes, st
         if (!root.GetProperty("bytes").TryGetInt64(out long size) || size is < 4096 or > MaximumBytes) throw new InvalidDataException("Updategröße ungültig.");
         return new UpdatePackage(version, file, size, hash);
     }
-    internal byte[] Json() => JsonSerializer.SerializeToUtf8Bytes(new { Version, File, Bytes, Sha256 });
+    internal byte[] Json() => JsonSerializer.SerializeToUtf8Bytes(new { version = Version, file = File, bytes = Bytes, sha256 = Sha256 });
     /// <summary>
     /// The current version is reduced to three parts, with a missing build counted as 0, so 1.2
     /// compares as 1.2.0.

@@ -118,7 +118,7 @@ internal sealed class UpdateHandoff : IDisposable {
 			// Both the ticks and the executable path must match, so the helper waits only on the
 			// installed app that launched it.
 			if(process.StartedTicks != startedTicks
-				|| !UpdateFiles.PathEquals(process.MainModule!.FileName, UpdateFiles.InstalledExe))
+				|| !UpdateFiles.PathEquals(process.MainFile!, UpdateFiles.InstalledExe))
 				return true;
 			UpdateFiles.Verify(update, CancellationToken.None).GetAwaiter().GetResult();
 			File.WriteAllText(Path.Combine(directory, "ready"), "ready");

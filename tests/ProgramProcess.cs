@@ -6,7 +6,8 @@ namespace evveZo.Desktop.Tests;
 /// <summary>
 /// The built program run under Mono as its own process, with HOME in a fresh folder (so its data
 /// folder and Mono's registry are its own) and its pages driven through the WebView2 stand-in's
-/// inbox.
+/// inbox. Its folder is on MONO_PATH and LD_LIBRARY_PATH, as stubs/install.sh says for an
+/// installed copy, so that a helper run from a copy elsewhere finds the program's libraries.
 /// </summary>
 internal sealed class ProgramProcess : IDisposable
 {
@@ -24,12 +25,24 @@ internal sealed class ProgramProcess : IDisposable
         var start = new ProcessStartInfo("mono") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         start.Arguments = string.Join(" ", new[] { executable }.Concat(arguments).Select(argument => "\"" + argument + "\""));
         start.EnvironmentVariables["HOME"] = home.Path;
+        start.EnvironmentVariables["MONO_PATH"] = start.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.GetDirectoryName(executable);
         start.EnvironmentVariables.Remove("XDG_DATA_HOME");
         start.EnvironmentVariables["WEBVIEW2_STANDIN_INBOX"] = Inbox;
         start.EnvironmentVariables["WEBVIEW2_STANDIN_LOG"] = Transcript;
         process = Process.Start(start)!;
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
+    }
+
+    /// <summary>Lays out an installed copy in the home folder with stubs/install.sh; answers its program file.</summary>
+    internal static string Install(TestFolder home)
+    {
+        var start = new ProcessStartInfo("bash", "\"" + Path.Combine(StandInServers.Stubs, "install.sh") + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+        start.EnvironmentVariables["HOME"] = home.Path;
+        using var install = Process.Start(start)!;
+        var folder = install.StandardOutput.ReadToEnd().Trim();
+        install.WaitForExit();
+        return Path.Combine(folder, "evveZo Worlds.exe");
     }
 
     internal bool Exited(int milliseconds) => process.WaitForExit(milliseconds);

@@ -14,6 +14,8 @@ public class UpdateRulesTests
         var package = UpdatePackage.Parse(Description($$"""{"version":"1.2.0","file":"evveZo-Worlds-1.2.0-Setup.exe","bytes":4096,"sha256":"{{Hash}}"}"""));
         Assert.Equal(new Version(1, 2, 0), package.ParsedVersion);
         Assert.Equal("https://updates.example/downloads/evveZo-Worlds-1.2.0-Setup.exe", package.DownloadUrl.ToString());
+        // The cache's manifest.json, which the update helper reads back.
+        Assert.Equal(package, UpdatePackage.Parse(package.Json()));
         foreach (var body in new[]
         {
             // An extra key, a file name that does not repeat the version, a leading zero, an
