@@ -44,7 +44,7 @@ internal static class SmokeChecks
             // The state is round-tripped through JSON so its properties can be read by name
             // whatever object State returns.
             using var updateState = JsonDocument.Parse(JsonSerializer.Serialize(context.State(context.Flyout)));
-            if (updateState.RootElement.GetProperty("updateSupported").GetBoolean()
+            if (updateState.RootElement.GetProperty("updatesSupported").GetBoolean()
                 || updateState.RootElement.GetProperty("updateStatus").GetString() != "unsupported")
                 throw new Exception("Testmodus kann automatische Updates starten.");
             result["automaticUpdatesIsolated"] = true;

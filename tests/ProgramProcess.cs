@@ -45,6 +45,13 @@ internal sealed class ProgramProcess : IDisposable
         return Path.Combine(folder, "evveZo Worlds.exe");
     }
 
+    /// <summary>Whether any process on this machine runs the program file.</summary>
+    internal static bool Running(string executable) => Directory.GetDirectories("/proc").Any(folder =>
+    {
+        try { return File.ReadAllText(Path.Combine(folder, "cmdline")).Split('\0').Contains(executable); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException) { return false; }
+    });
+
     internal bool Exited(int milliseconds) => process.WaitForExit(milliseconds);
 
     internal int ExitCode => process.ExitCode;

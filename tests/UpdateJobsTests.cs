@@ -53,6 +53,6 @@ public class UpdateJobsTests
         RunningDesktop.Until(() => File.ReadAllLines(program.Transcript).Count(line => line.StartsWith("/dock.html\tnavigated")) == 2, 60);
         program.Page("/tray.html", new { type = "native", action = "quit" });
         RunningDesktop.Until(() => !Directory.EnumerateFileSystemEntries(Path.Combine(program.DataDirectory, "updates")).Any()
-            && !System.Diagnostics.Process.GetProcesses().Any(process => process.ProcessName.StartsWith("mono") && File.ReadAllText($"/proc/{process.Id}/cmdline").Contains(installed)), 30);
+            && !ProgramProcess.Running(installed), 30);
     }
 }
