@@ -158,7 +158,7 @@ public class DesktopJobsTests
     }
 
     [Fact]
-    public void StateAnswersAndTheWinkIsOfflineInTheInputCheck()
+    public void InputCheckShowsTheDockOnTopAnswersOfflineAndQuitsWithItsDock()
     {
         Program.DockQa = true;
         try
@@ -177,6 +177,15 @@ public class DesktopJobsTests
             desktop.Page(context.Dock, Native("getState"));
             Assert.Equal(["native-state", "anonymous-state", "world-direction"],
                 desktop.Sent().Skip(before).Select(item => item.Message.GetProperty("type").GetString()));
+
+            // The dock is a normal window at the top of the working area, the widgets open below it.
+            var area = context.MonitorWorkingArea;
+            RunningDesktop.Until(() => desktop.Ui(() => context.Dock.Top) == area.Top + 8, 5);
+            Assert.Equal(0, NativeMethods.GetParent(desktop.Ui(() => context.Dock.Handle)));
+            desktop.Page(context.Dock, Native("widget", new { kind = "notes" }));
+            Assert.Equal(desktop.Ui(() => context.Dock.Bottom) + 8, desktop.Ui(() => context.Widgets["notes"].Top));
+            desktop.Ui(() => { context.Dock.Close(); return true; });
+            RunningDesktop.Until(() => desktop.Ended);
         }
         finally { Program.DockQa = false; }
     }
