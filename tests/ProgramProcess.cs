@@ -18,7 +18,9 @@ internal sealed class ProgramProcess : IDisposable
     internal string Transcript => Home.File("transcript");
     internal string DataDirectory => Path.Combine(Home.Path, ".local", "share", "evveZo", "Desktop");
 
-    internal ProgramProcess(string executable, TestFolder home, params string[] arguments)
+    internal ProgramProcess(string executable, TestFolder home, params string[] arguments) : this(executable, home, null, arguments) { }
+
+    internal ProgramProcess(string executable, TestFolder home, string? display, params string[] arguments)
     {
         Home = home;
         File.AppendAllText(Inbox, "");
@@ -27,6 +29,7 @@ internal sealed class ProgramProcess : IDisposable
         start.EnvironmentVariables["HOME"] = home.Path;
         start.EnvironmentVariables["MONO_PATH"] = start.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.GetDirectoryName(executable);
         start.EnvironmentVariables.Remove("XDG_DATA_HOME");
+        if (display is not null) start.EnvironmentVariables["DISPLAY"] = display;
         start.EnvironmentVariables["WEBVIEW2_STANDIN_INBOX"] = Inbox;
         start.EnvironmentVariables["WEBVIEW2_STANDIN_LOG"] = Transcript;
         process = Process.Start(start)!;
