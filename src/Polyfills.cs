@@ -77,15 +77,6 @@ namespace evveZo.Desktop
             /// <summary>net48 reads its DPI awareness from the application manifest.</summary>
             internal static bool SetHighDpiMode(HighDpiMode mode) => false;
         }
-
-        extension(Stream stream)
-        {
-            internal ValueTask DisposeAsync()
-            {
-                stream.Dispose();
-                return default;
-            }
-        }
     }
 }
 
