@@ -14,7 +14,7 @@ internal interface ISecretProtector {
     byte[] Unprotect(byte[] data);
 }
 
-internal enum WindowKind { Wallpaper, Tray, Dock, Widget, Card, Menu, Hidden = Wallpaper, Popup = Tray }
+internal enum WindowKind { Wallpaper, Tray, Dock, Widget, Card, Menu }
 internal enum NotchEdge { Top, Bottom, Left, Right }
 
 internal enum MediaSource { Local, System, SpotifyAccount }

@@ -64,7 +64,7 @@ internal partial class AppWindow : Form
         FormBorderStyle = FormBorderStyle.None;
         // Widget and popup windows appear in the taskbar only in dock QA mode; every other kind
         // stays out of it.
-        ShowInTaskbar = Program.DockQa && kind is WindowKind.Widget or WindowKind.Popup;
+        ShowInTaskbar = Program.DockQa && kind is WindowKind.Widget or WindowKind.Tray;
         StartPosition = FormStartPosition.Manual;
         BackColor = Color.FromArgb(21, 28, 35);
         AutoScaleDimensions = new SizeF(96F, 96F);
@@ -79,9 +79,9 @@ internal partial class AppWindow : Form
             if (Program.DockQa) Text = "evveZo Worlds · Eingabeprüfung";
         }
         TopMost = kind == WindowKind.Tray;
-        // Hidden windows, and dock windows outside QA, start fully transparent; AttachToDesktop
+        // Wallpaper windows, and dock windows outside QA, start fully transparent; AttachToDesktop
         // makes them opaque once they are placed.
-        if (Program.TestMode || kind == WindowKind.Hidden || kind == WindowKind.Dock && !Program.DockQa) Opacity = 0;
+        if (Program.TestMode || kind == WindowKind.Wallpaper || kind == WindowKind.Dock && !Program.DockQa) Opacity = 0;
         Controls.Add(Browser);
         // The tray window hides when it loses focus, except while a modal is open, so that a
         // dialog does not dismiss it.
@@ -101,7 +101,7 @@ internal partial class AppWindow : Form
     /// <summary>
     /// ShowWithoutFocus sets this flag only for the duration of its Show call.
     /// </summary>
-    protected override bool ShowWithoutActivation => suppressActivation || Kind is WindowKind.Hidden or WindowKind.Dock;
+    protected override bool ShowWithoutActivation => suppressActivation || Kind is WindowKind.Wallpaper or WindowKind.Dock;
     protected override CreateParams CreateParams
     {
         get
@@ -109,8 +109,8 @@ internal partial class AppWindow : Form
             CreateParams result = base.CreateParams;
             // Tool-window style keeps windows out of Alt+Tab; QA widgets and popups skip it so
             // they can be found there.
-            if (!Program.DockQa || Kind is not WindowKind.Widget and not WindowKind.Popup) result.ExStyle |= WsExToolWindow;
-            if (Kind == WindowKind.Hidden) result.ExStyle |= WsExNoActivate;
+            if (!Program.DockQa || Kind is not WindowKind.Widget and not WindowKind.Tray) result.ExStyle |= WsExToolWindow;
+            if (Kind == WindowKind.Wallpaper) result.ExStyle |= WsExNoActivate;
             return result;
         }
     }
@@ -320,9 +320,9 @@ internal partial class AppWindow : Form
         NativeMethods.SetWindowLongPtr(Handle, GwlStyle,
             (nint)((originalStyle | WsChild) & ~WsPopup));
         long exStyle = originalExStyle | WsExToolWindow;
-        // Only hidden windows stay non-activating; other kinds must be able to take input once
+        // Only wallpaper windows stay non-activating; other kinds must be able to take input once
         // docked.
-        exStyle = Kind == WindowKind.Hidden ? exStyle | WsExNoActivate : exStyle & ~WsExNoActivate;
+        exStyle = Kind == WindowKind.Wallpaper ? exStyle | WsExNoActivate : exStyle & ~WsExNoActivate;
         NativeMethods.SetWindowLongPtr(Handle, GwlExStyle, (nint)exStyle);
         NativeMethods.SetParent(Handle, host);
         // SetParent can fail silently, so the parent is read back to check; on failure DesktopHost
