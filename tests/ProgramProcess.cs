@@ -20,7 +20,7 @@ internal sealed class ProgramProcess : IDisposable
 
     internal ProgramProcess(string executable, TestFolder home, params string[] arguments) : this(executable, home, null, arguments) { }
 
-    internal ProgramProcess(string executable, TestFolder home, string? display, params string[] arguments)
+    internal ProgramProcess(string executable, TestFolder home, string? display, string[] arguments)
     {
         Home = home;
         File.AppendAllText(Inbox, "");
@@ -33,6 +33,7 @@ internal sealed class ProgramProcess : IDisposable
         start.EnvironmentVariables["WEBVIEW2_STANDIN_INBOX"] = Inbox;
         start.EnvironmentVariables["WEBVIEW2_STANDIN_LOG"] = Transcript;
         process = Process.Start(start)!;
+        process.ErrorDataReceived += (_, line) => { if (line.Data is not null) lock (Home) File.AppendAllText(Home.File("errors"), line.Data + "\n"); };
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
     }

@@ -18,7 +18,7 @@ public class ScreensTests
         {
             RunningDesktop.Until(() => File.Exists($"/tmp/.X11-unix/X{number}"));
             using var home = new TestFolder();
-            using var program = new ProgramProcess(ProgramProcess.Built, home, $":{number}", "--data-dir", home.File("data"));
+            using var program = new ProgramProcess(ProgramProcess.Built, home, $":{number}", ["--data-dir", home.File("data")]);
             program.Await("/dock.html", "native-state", _ => true);
             var displays = File.ReadAllLines(program.Transcript).Where(line => line.StartsWith("/index.html?wallpaper=1\tto-page\t{\"type\":\"native-state\""))
                 .Select(line => JsonDocument.Parse(line.Split('\t')[2]).RootElement.GetProperty("display"))
