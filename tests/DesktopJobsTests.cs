@@ -96,12 +96,13 @@ public class DesktopJobsTests
         desktop.Page(context.Flyout, Native("saveText", new { requestId = "tray", text = "x", fileName = "Plan.txt" }));
         Assert.Equal("big", Result().GetProperty("requestId").GetString());
 
-        desktop.PageWithDialog(notes, Native("saveText", new { requestId = "cancel", text = "x", fileName = "Plan.txt" }), "Cancel");
+        // The page suggests a name only: no folder, and a text extension.
+        Assert.Equal("Plan.txt", desktop.PageWithDialog(notes, Native("saveText", new { requestId = "cancel", text = "x", fileName = "Programme/Plan.exe" }), "Cancel"));
         RunningDesktop.Until(() => Result().GetProperty("requestId").GetString() == "cancel");
         Assert.True(Result().GetProperty("canceled").GetBoolean());
 
         var target = Path.Combine(desktop.DataDirectory, "Grüße.md");
-        desktop.PageWithDialog(notes, Native("saveText", new { requestId = "md", text = "Grüße aus dem Tal", fileName = "../Grüße.md" }), "Save", target);
+        Assert.Equal("Grüße.md", desktop.PageWithDialog(notes, Native("saveText", new { requestId = "md", text = "Grüße aus dem Tal", fileName = "../Grüße.md" }), "Save", target));
         RunningDesktop.Until(() => Result().GetProperty("requestId").GetString() == "md");
         Assert.True(Result().GetProperty("ok").GetBoolean());
         Assert.Equal(Encoding.UTF8.GetBytes("Grüße aus dem Tal"), File.ReadAllBytes(target));

@@ -73,20 +73,23 @@ internal sealed class RunningDesktop : IDisposable
 
     /// <summary>
     /// Sends a page's message whose handling opens a modal dialog, then answers the dialog as a
-    /// person would: types the file name (when given) and presses the button.
+    /// person would: types the file name (when given) and presses the button. Answers the file
+    /// name the dialog suggested.
     /// </summary>
-    internal void PageWithDialog(AppWindow window, object message, string button, string? fileName = null)
+    internal string PageWithDialog(AppWindow window, object message, string button, string? fileName = null)
     {
         var json = JsonSerializer.SerializeToElement(message);
         Pump.BeginInvoke(() => Context.HandleMessage(window, json));
         Form? dialog = null;
         Until(() => (dialog = Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.GetType().Name == "DialogForm"))) is not null);
-        Ui(() =>
+        return Ui(() =>
         {
             var controls = dialog!.Controls.Cast<Control>().ToArray();
-            if (fileName is not null) controls.OfType<ComboBox>().Single(box => box.GetType() == typeof(ComboBox) && box.DropDownStyle == ComboBoxStyle.DropDown).Text = fileName;
+            var name = controls.OfType<ComboBox>().Single(box => box.GetType() == typeof(ComboBox) && box.DropDownStyle == ComboBoxStyle.DropDown);
+            var suggested = name.Text;
+            if (fileName is not null) name.Text = fileName;
             controls.OfType<Button>().Single(control => control.Text == button).PerformClick();
-            return true;
+            return suggested;
         });
     }
 
