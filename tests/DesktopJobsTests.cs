@@ -49,6 +49,20 @@ public class DesktopJobsTests
     }
 
     [Fact]
+    public void DesktopIconsStayAsTheyAreWhenTheGuardianIsNotReady()
+    {
+        // The guardian is the program's own file started again; the test host, started in its
+        // place, ends before its ready mark.
+        using var desktop = new RunningDesktop();
+        desktop.Page(desktop.Context.Flyout, Native("setDesktopIcons", new { visible = false }));
+        var state = desktop.LastSent("/tray.html", "native-state");
+        Assert.Equal("Die Desktopsymbole konnten nicht sicher umgeschaltet werden.", state.GetProperty("desktopIconsError").GetString());
+        Assert.True(state.GetProperty("iconsVisible").GetBoolean());
+        Assert.Empty(Directory.GetFiles(desktop.DataDirectory, "desktop-icons-*"));
+        Assert.Contains("\"HideDesktopIcons\":false", File.ReadAllText(Path.Combine(desktop.DataDirectory, "native-settings.json")));
+    }
+
+    [Fact]
     public void DockMenuItemsDoWhatTheySay()
     {
         using var desktop = new RunningDesktop();
