@@ -65,12 +65,8 @@ internal sealed class ProgramProcess : IDisposable
         File.AppendAllText(Inbox, string.Join("\t", new[] { page, JsonSerializer.Serialize(message) }.Concat(files)) + "\n");
 
     internal JsonElement? LastSent(string page, string type) =>
-        File.Exists(Transcript)
-            ? File.ReadAllLines(Transcript).Select(line => line.Split('\t'))
-                .Where(parts => parts.Length == 3 && parts[0] == page && parts[1] == "to-page")
-                .Select(parts => JsonDocument.Parse(parts[2]).RootElement)
-                .LastOrDefault(message => message.GetProperty("type").GetString() == type) is { ValueKind: JsonValueKind.Object } found ? found : null
-            : null;
+        RunningDesktop.Sent(Transcript).LastOrDefault(item => item.Page == page && item.Message.GetProperty("type").GetString() == type) is { Message.ValueKind: JsonValueKind.Object } found
+            ? found.Message : null;
 
     internal JsonElement Await(string page, string type, Func<JsonElement, bool> condition, int seconds = 30)
     {

@@ -62,9 +62,12 @@ internal sealed class RunningDesktop : IDisposable
     }
 
     /// <summary>The messages the program sent to pages, as page path and JSON.</summary>
-    internal IEnumerable<(string Page, JsonElement Message)> Sent() =>
-        File.Exists(Transcript)
-            ? File.ReadAllLines(Transcript).Select(line => line.Split('\t')).Where(parts => parts.Length == 3 && parts[1] == "to-page")
+    internal IEnumerable<(string Page, JsonElement Message)> Sent() => Sent(Transcript);
+
+    /// <summary>The messages sent to pages in a WebView2 stand-in transcript.</summary>
+    internal static IEnumerable<(string Page, JsonElement Message)> Sent(string transcript) =>
+        File.Exists(transcript)
+            ? File.ReadAllLines(transcript).Select(line => line.Split('\t')).Where(parts => parts.Length == 3 && parts[1] == "to-page")
                 .Select(parts => (parts[0], JsonDocument.Parse(parts[2]).RootElement))
             : [];
 

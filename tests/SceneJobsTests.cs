@@ -69,11 +69,6 @@ public class SceneJobsTests
         Assert.Null(Last(desktop, "scene-commit"));
     }
 
-    private sealed class Answer(HttpResponseMessage answer) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellation) => Task.FromResult(answer);
-    }
-
     [Fact]
     public async Task RemoteManifestComesWithARelayTokenWithinItsLimits()
     {
@@ -96,9 +91,9 @@ public class SceneJobsTests
         Assert.Throws<InvalidDataException>(() => SceneCache.Request("/scene/" + scene.Image.Sha256 + "/other", token));
         Assert.Throws<InvalidDataException>(() => SceneCache.Request("/scenes", token.ToUpperInvariant()));
         var text = new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("{}", Encoding.UTF8, "text/plain") };
-        await Assert.ThrowsAsync<InvalidDataException>(() => SceneCache.FetchManifest(new HttpClient(new Answer(text)), token, CancellationToken.None));
+        await Assert.ThrowsAsync<InvalidDataException>(() => SceneCache.FetchManifest(new HttpClient(new UpdateTransferTests.Answer(_ => text)), token, CancellationToken.None));
         var large = new HttpResponseMessage(HttpStatusCode.OK) { Content = new StreamContent(new MemoryStream(new byte[16 * 1024 + 1])) };
         large.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
-        await Assert.ThrowsAsync<InvalidDataException>(() => SceneCache.FetchManifest(new HttpClient(new Answer(large)), token, CancellationToken.None));
+        await Assert.ThrowsAsync<InvalidDataException>(() => SceneCache.FetchManifest(new HttpClient(new UpdateTransferTests.Answer(_ => large)), token, CancellationToken.None));
     }
 }

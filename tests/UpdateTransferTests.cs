@@ -7,7 +7,8 @@ namespace evveZo.Desktop.Tests;
 /// <summary>Check, download and verify through the program's classes, answered in process.</summary>
 public class UpdateTransferTests
 {
-    private sealed class Answer(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
+    /// <summary>Answers every request in process.</summary>
+    internal sealed class Answer(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellation) => Task.FromResult(answer(request));
     }
