@@ -7,7 +7,8 @@ namespace evveZo.Desktop.Tests;
 /// <summary>The dock, tray and widget jobs, each started by the message its page sends.</summary>
 public class DesktopJobsTests
 {
-    private static object Native(string action, object? data = null)
+    /// <summary>A page's message to the program, as the pages' bridge sends it.</summary>
+    internal static object Native(string action, object? data = null)
     {
         var message = new Dictionary<string, object?> { ["type"] = "native", ["action"] = action };
         foreach (var property in data?.GetType().GetProperties() ?? []) message[property.Name] = property.GetValue(data);

@@ -5,9 +5,6 @@ namespace evveZo.Desktop.Tests;
 /// <summary>Jobs that start the program's own file again, run from the built program.</summary>
 public class ProgramJobsTests
 {
-    private static object Native(string action, string key, bool value) =>
-        new Dictionary<string, object> { ["type"] = "native", ["action"] = action, [key] = value };
-
     [Fact]
     public void TrayTogglesTheStartupEntryAndTheDesktopIconsAndQuitRestoresThem()
     {
@@ -18,18 +15,18 @@ public class ProgramJobsTests
         var record = Assert.Single(Directory.GetFiles(program.DataDirectory, "desktop-icons-*.json"));
         Assert.True(File.Exists(record + ".ready"));
 
-        program.Page("/tray.html", Native("setDesktopIcons", "visible", true));
+        program.Page("/tray.html", DesktopJobsTests.Native("setDesktopIcons", new { visible = true }));
         program.Await("/tray.html", "native-state", state => state.GetProperty("iconsVisible").GetBoolean());
         Assert.False(JsonDocument.Parse(File.ReadAllText(Path.Combine(program.DataDirectory, "native-settings.json"))).RootElement.GetProperty("HideDesktopIcons").GetBoolean());
-        program.Page("/tray.html", Native("setDesktopIcons", "visible", false));
+        program.Page("/tray.html", DesktopJobsTests.Native("setDesktopIcons", new { visible = false }));
         program.Await("/tray.html", "native-state", state => !state.GetProperty("iconsVisible").GetBoolean());
 
         var run = Path.Combine(home.Path, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "run", "values.xml");
-        program.Page("/tray.html", Native("startup", "enabled", true));
+        program.Page("/tray.html", DesktopJobsTests.Native("startup", new { enabled = true }));
         program.Await("/tray.html", "native-state", state => state.GetProperty("startup").GetBoolean());
         Assert.Contains($"&quot;{ProgramProcess.Built}&quot; --wallpaper", File.ReadAllText(run));
-        program.Page("/dock.html", Native("startup", "enabled", false));
-        program.Page("/tray.html", Native("startup", "enabled", false));
+        program.Page("/dock.html", DesktopJobsTests.Native("startup", new { enabled = false }));
+        program.Page("/tray.html", DesktopJobsTests.Native("startup", new { enabled = false }));
         program.Await("/tray.html", "native-state", state => !state.GetProperty("startup").GetBoolean());
         Assert.DoesNotContain("--wallpaper", File.ReadAllText(run));
 
