@@ -1,7 +1,7 @@
 using System.Text;
-using DisplaySurface = evveZo.Desktop.WindowKind;
 using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
+using DisplaySurface = evveZo.Desktop.WindowKind;
 
 namespace evveZo.Desktop;
 

@@ -23,7 +23,15 @@ namespace evveZo.Desktop
                 ? Process.GetCurrentProcess().MainModule?.FileName
                 : Assembly.GetEntryAssembly()?.Location;
 
-            internal static long TickCount64 => Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency;
+            /// <summary>Milliseconds of the timestamp, whole seconds apart so that a fast counter cannot overflow.</summary>
+            internal static long TickCount64
+            {
+                get
+                {
+                    var timestamp = Stopwatch.GetTimestamp();
+                    return timestamp / Stopwatch.Frequency * 1000 + timestamp % Stopwatch.Frequency * 1000 / Stopwatch.Frequency;
+                }
+            }
         }
 
         extension(Process process)
@@ -74,7 +82,7 @@ namespace evveZo.Desktop
 
         extension(Application)
         {
-            /// <summary>net48 reads its DPI awareness from the application manifest.</summary>
+            /// <summary>net48 reads its DPI awareness from App.config (DpiAwareness) with app.manifest's Windows 10 entry.</summary>
             internal static bool SetHighDpiMode(HighDpiMode mode) => false;
         }
     }

@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 
@@ -171,6 +172,43 @@ public class DesktopJobsTests
         Assert.Empty(State().GetProperty("entries").EnumerateArray());
         Assert.Equal("[]", File.ReadAllText(Path.Combine(desktop.DataDirectory, "launcher.json")));
         Assert.Null(State().GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public void WheelOverTheDesktopReachesTheWallpaperAndOutsideTheWorkingAreaDoesNot()
+    {
+        using var desktop = new RunningDesktop();
+        var context = desktop.Context;
+        // Without UI Automation a hit on the icon list counts as an icon, so the icons are hidden
+        // and the point hits the shell view behind them.
+        var icons = NativeMethods.FindDesktopIcons();
+        NativeMethods.ShowWindow(icons, 0);
+        try
+        {
+            var observer = typeof(DesktopContext).GetField("wheelObserver", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(context)!;
+            var hook = (NativeMethods.LowLevelMouseProc)observer.GetType().GetField("procedure", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(observer)!;
+            void Wheel(Point point, short delta)
+            {
+                // MSLLHOOKSTRUCT: the point, then mouseData with the delta in its high word.
+                var data = Marshal.AllocHGlobal(32);
+                Marshal.Copy(new byte[32], 0, data, 32);
+                Marshal.WriteInt32(data, 0, point.X);
+                Marshal.WriteInt32(data, 4, point.Y);
+                Marshal.WriteInt32(data, 8, delta << 16);
+                desktop.Ui(() => hook(0, 0x020A, data));
+                Marshal.FreeHGlobal(data);
+            }
+            // The stand-in desktop knows no rectangle of the program's own windows, so the refused
+            // point is one outside every working area, where a taskbar would be.
+            var area = context.MonitorWorkingArea;
+            Wheel(new Point(area.Left - 10, area.Top - 10), 120);
+            Wheel(new Point(area.Left + area.Width / 2, area.Bottom - 20), -240);
+            RunningDesktop.Until(() => desktop.Sent().Any(item => item.Message.GetProperty("type").GetString() == "wheel-state"));
+            var sent = desktop.Sent().Where(item => item.Message.GetProperty("type").GetString() == "wheel-state").ToArray();
+            Assert.Equal("/index.html?wallpaper=1", Assert.Single(sent).Page);
+            Assert.Equal(-2, sent[0].Message.GetProperty("delta").GetInt32());
+        }
+        finally { NativeMethods.ShowWindow(icons, 5); }
     }
 
     [Fact]
