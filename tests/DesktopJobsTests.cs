@@ -203,10 +203,11 @@ public class DesktopJobsTests
             var area = context.MonitorWorkingArea;
             Wheel(new Point(area.Left - 10, area.Top - 10), 120);
             Wheel(new Point(area.Left + area.Width / 2, area.Bottom - 20), -240);
-            RunningDesktop.Until(() => desktop.Sent().Any(item => item.Message.GetProperty("type").GetString() == "wheel-state"));
-            var sent = desktop.Sent().Where(item => item.Message.GetProperty("type").GetString() == "wheel-state").ToArray();
-            Assert.Equal("/index.html?wallpaper=1", Assert.Single(sent).Page);
-            Assert.Equal(-2, sent[0].Message.GetProperty("delta").GetInt32());
+            bool WheelState((string Page, JsonElement Message) item) => item.Message.GetProperty("type").GetString() == "wheel-state";
+            RunningDesktop.Until(() => desktop.Sent().Any(WheelState));
+            var sent = Assert.Single(desktop.Sent(), WheelState);
+            Assert.Equal("/index.html?wallpaper=1", sent.Page);
+            Assert.Equal(-2, sent.Message.GetProperty("delta").GetInt32());
         }
         finally { NativeMethods.ShowWindow(icons, 5); }
     }
