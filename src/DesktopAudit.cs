@@ -226,9 +226,11 @@ internal sealed class DesktopAudit : IDisposable
             await window.Browser.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Jpeg, image);
             if (!Active || stop.IsCancellationRequested || image.Length is <= 0 or > 33_554_432) return false;
             image.Position = 0;
-            using FileStream file = new(pendingPath, FileMode.CreateNew, FileAccess.Write, FileShare.Read);
-            created = true;
-            await image.CopyToAsync(file, stop.Token);
+            using (FileStream file = new(pendingPath, FileMode.CreateNew, FileAccess.Write, FileShare.Read))
+            {
+                created = true;
+                await image.CopyToAsync(file, stop.Token);
+            }
             if (!Active || stop.IsCancellationRequested) return false;
             // The JPEG is written under a ".pending" name and renamed only when complete, so a
             // file with the final name is always a whole capture. Move without overwrite throws if

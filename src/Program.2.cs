@@ -103,7 +103,8 @@ internal sealed class AutoUpdater:IDisposable
   {
     if(!Supported||disposed||pending is null)return Task.CompletedTask;
     installRequested=true;
-    return Guarded(()=>TryInstall(true));
+    // An accepted package ends the background loop for good, as a hand-over from the loop does.
+    return Guarded(async()=>{if(await TryInstall(true))lifetime.Cancel();});
   }
 
   private async Task Guarded(Func<Task> action)

@@ -108,8 +108,7 @@ internal static class Program
             // expected to be identical, so a restart does not rewrite them.
             if (File.Exists(target)) continue;
             using var source = assembly.GetManifestResourceStream(resource)!;
-            using var destination = File.Create(target);
-            source.CopyTo(destination);
+            AtomicFiles.Write(target, source.CopyTo);
         }
         if (!File.Exists(Path.Combine(AssetDirectory, "index.html")))
             throw new FileNotFoundException("Die Oberfläche fehlt im Programm.");

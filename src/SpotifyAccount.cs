@@ -205,7 +205,7 @@ internal sealed partial class SpotifyAccount : IDisposable
                 show.TryGetProperty("images", out images);
         }
         bool isPlaying = root.TryGetProperty("is_playing", out var playing) && playing.ValueKind == JsonValueKind.True;
-        double position = root.TryGetProperty("progress_ms", out var progress) && progress.TryGetDouble(out var p) ? p : 0;
+        double position = root.TryGetProperty("progress_ms", out var progress) && progress.ValueKind == JsonValueKind.Number && progress.TryGetDouble(out var p) ? p : 0;
         double duration = item.TryGetProperty("duration_ms", out var length) && length.TryGetDouble(out var d) ? d : 0;
         string? device = null;
         bool restricted = false;
@@ -221,7 +221,7 @@ internal sealed partial class SpotifyAccount : IDisposable
         {
             // mittlere Kante (~300 px) bevorzugen: genug f&uuml;r Karte und Overlay-Vollbild, kleine Datei
             artworkKey = images.EnumerateArray()
-                .Select(i => (Url: ReadString(i, "url"), Width: i.TryGetProperty("width", out var w) && w.TryGetInt32(out var v) ? v : 0))
+                .Select(i => (Url: ReadString(i, "url"), Width: i.TryGetProperty("width", out var w) && w.ValueKind == JsonValueKind.Number && w.TryGetInt32(out var v) ? v : 0))
                 .Where(i => SafeArtworkUrl(i.Url))
                 .OrderBy(i => i.Width >= 200 ? i.Width : 10000 + (1000 - i.Width)) // ~300 px bevorzugen
                 .ToList()

@@ -120,7 +120,7 @@ internal static class UpdateFiles
                     File.Delete(Path.Combine(directory, "owner")); Directory.Delete(directory, false);
                 }
             }
-            catch (Exception error) when (error is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidOperationException) { }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidOperationException or InvalidDataException) { }
         }
     }
 }

@@ -40,4 +40,28 @@ public class UpdateRulesTests
         Assert.True(package.IsNewerThan(new Version(1, 1, 9)));
         Assert.False(package.IsNewerThan(new Version(1, 10, 0)));
     }
+
+    [Fact]
+    public void StaleCleanupGoesOnPastAManifestItRefuses()
+    {
+        using var home = new TestFolder();
+        var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home.Path);
+        try
+        {
+            // Two cache folders older than a week: one whose manifest Parse refuses, one with only its owner file.
+            var folders = new[] { """{"version":"1.2.0"}""", null }.Select(manifest =>
+            {
+                var folder = Directory.CreateDirectory(Path.Combine(UpdateFiles.CacheRoot, Guid.NewGuid().ToString("N"))).FullName;
+                File.WriteAllText(Path.Combine(folder, "owner"), UpdateFiles.Owner);
+                if (manifest is not null) File.WriteAllText(Path.Combine(folder, "manifest.json"), manifest);
+                Directory.SetLastWriteTimeUtc(folder, DateTime.UtcNow.AddDays(-8));
+                return folder;
+            }).ToArray();
+            UpdateFiles.CleanupStale();
+            Assert.True(Directory.Exists(folders[0]));
+            Assert.False(Directory.Exists(folders[1]));
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous); }
+    }
 }
