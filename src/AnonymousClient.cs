@@ -351,7 +351,7 @@ internal sealed class AnonymousClient : IDisposable
       if (source.Length != 16 || !source.All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f')) return null;
       long zone = Number(effective, "zone"), at = Number(effective, "at"), duration = Number(effective, "duration");
       // The latest start 1620 plus the longest duration 180 gives 1800.
-      if (zone is < 0 or > 11 || at is < 0 or > 1620 || duration is < 30 or > 180 || !effective.GetProperty("strength").TryGetDouble(out double strength) || !double.IsFinite(strength) || strength is < 0.05 or > 0.35) return null;
+      if (zone is < 0 or > 11 || at is < 0 or > 1620 || duration is < 30 or > 180 || effective.GetProperty("strength").ValueKind != JsonValueKind.Number || !effective.GetProperty("strength").TryGetDouble(out double strength) || !double.IsFinite(strength) || strength is < 0.05 or > 0.35) return null;
       effects.Add(new { kind = kindItem.GetString()!, zone, at, duration, strength, source });
     }
     return new { version = 2, startsAt = starts, endsAt = ends, seed, effects };

@@ -325,9 +325,14 @@ internal partial class AppWindow : Form
         exStyle = Kind == WindowKind.Wallpaper ? exStyle | WsExNoActivate : exStyle & ~WsExNoActivate;
         NativeMethods.SetWindowLongPtr(Handle, GwlExStyle, (nint)exStyle);
         NativeMethods.SetParent(Handle, host);
-        // SetParent can fail silently, so the parent is read back to check; on failure DesktopHost
-        // stays unset.
-        if (NativeMethods.GetParent(Handle) != host) return false;
+        // SetParent can fail silently, so the parent is read back to check; on failure the original
+        // styles come back and DesktopHost stays unset.
+        if (NativeMethods.GetParent(Handle) != host)
+        {
+            NativeMethods.SetWindowLongPtr(Handle, GwlStyle, (nint)originalStyle);
+            NativeMethods.SetWindowLongPtr(Handle, GwlExStyle, (nint)originalExStyle);
+            return false;
+        }
         DesktopHost = host;
         NativeMethods.Point point = new() { X = bounds.Left, Y = bounds.Top };
         // Bounds are in screen coordinates; child positions are relative to the host's client

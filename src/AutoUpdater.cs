@@ -88,6 +88,7 @@ internal sealed class AutoUpdater : IDisposable
                     }
                 }
                 catch (OperationCanceledException) when (!lifetime.IsCancellationRequested) { SetStatus("idle"); }
+                catch (OperationCanceledException) { }
                 catch (Exception error) { Program.Log(error); SetStatus("error"); if (pending != null) { UpdateFiles.Cleanup(pending, UpdateFiles.CacheRoot); pending = null; } }
                 finally { operation = null; }
                 await Task.Delay(TimeSpan.FromSeconds(30), lifetime.Token);

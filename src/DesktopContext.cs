@@ -1036,13 +1036,13 @@ internal sealed class DesktopContext : ApplicationContext
         if (!UpdateIdle()) return false;
         // Widgets are prepared before the handoff and again after it, because preparing the
         // handoff is awaited and a widget can gain edits in between.
-        foreach (var widget in widgets.Values)
+        foreach (var widget in widgets.Values.ToArray())
             if (!await widget.PrepareUpdate()) return false;
         var handoff = await UpdateHandoff.Prepare(update);
         try
         {
             if (!UpdateIdle()) return false;
-            foreach (var widget in widgets.Values)
+            foreach (var widget in widgets.Values.ToArray())
                 if (!await widget.PrepareUpdate()) return false;
             // Checked a third time right before applyingUpdate is set, since the second widget
             // round also awaits.

@@ -102,7 +102,7 @@ sealed partial class LauncherStore {
         // A dry run only validates, which lets availability be checked without starting anything.
         if (dryRun) return false;
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo {
-            FileName = item.Target, Arguments = item.Arguments, WorkingDirectory = item.WorkingDirectory, UseShellExecute = false });
+            FileName = item.Target, Arguments = item.Arguments, WorkingDirectory = item.WorkingDirectory, UseShellExecute = false })?.Dispose();
         return true;
     }
     /// <summary>

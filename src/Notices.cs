@@ -91,7 +91,7 @@ internal sealed class NoticeClient : IDisposable {
                     var uri = store.Source(id);
                     if (uri is not null) {
                         if (testMode) store.Error("Quellen werden im Prüfmodus nicht geöffnet.");
-                        else { Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true }); store.Read(id); }
+                        else { Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true })?.Dispose(); store.Read(id); }
                     }
                     break;
             }

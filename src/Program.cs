@@ -158,9 +158,10 @@ internal class AppWindow : WinForms.Form
     // The shape is built for the top edge, with y growing away from the edge. Bottom mirrors y
     // within the visual height, Left swaps x and y, and Right swaps them and mirrors into the
     // visual width. This way the header roll always touches the docked edge.
-    path.Transform(edge==NotchEdge.Bottom?new Matrix(1,0,0,-1,0,visual.Height):
+    using var mirror=edge==NotchEdge.Bottom?new Matrix(1,0,0,-1,0,visual.Height):
       edge==NotchEdge.Left?new Matrix(0,1,1,0,0,0):
-      edge==NotchEdge.Right?new Matrix(0,1,-1,0,visual.Width,0):new Matrix());
+      edge==NotchEdge.Right?new Matrix(0,1,-1,0,visual.Width,0):new Matrix();
+    path.Transform(mirror);
     using var placement=new Matrix();
     // Region coordinates are client coordinates of the whole surface, so the shape is shifted by
     // where the visual rectangle sits inside it.

@@ -173,7 +173,7 @@ internal sealed class SceneClient : IDisposable
             foreach (string id in available.Keys.Where(id => id != current.SceneId && id != previous?.SceneId && !wanted.Any(scene => scene.Id == id)).ToArray()) available.Remove(id);
         }
         catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
-        catch { nextNetwork = Now + 60_000; }
+        catch (Exception exception) { nextNetwork = Now + 60_000; Program.Log(exception); }
         finally { fetching = false; }
     }
 

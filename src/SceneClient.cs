@@ -159,7 +159,7 @@ internal sealed class SceneClient : IDisposable
             foreach (var id in available.Keys.Where(id => id != current.SceneId && id != previous?.SceneId && !wanted.Any(scene => scene.Id == id)).ToArray()) available.Remove(id);
         }
         catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
-        catch { nextNetwork = Now + 60_000; }
+        catch (Exception ex) { nextNetwork = Now + 60_000; Program.Log(ex); }
         finally { fetching = false; }
     }
 

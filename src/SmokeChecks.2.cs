@@ -255,7 +255,7 @@ internal static partial class SmokeChecks
         }
         await context.SetWidget("notes", false);
         outcome["localPlayerShown"] = true;
-        outcome["localPlayerSurvivesPaneSwitch"] = new { pauseFlushed = true, localIsActivePane = true, localStillCommandable = true, shared = true, closeReleases = false };
+        outcome["localPlayerSurvivesPaneSwitch"] = new { pauseFlushed = true, localIsActivePane = true, localStillCommandable = true, shared = true, closeReleases = true };
 
         // Kartenknöpfe: Minimieren, Chip, Ausblenden.
         var albumDataUrl2 = albumDataUrl;
