@@ -49,7 +49,8 @@ public class UpdateRulesTests
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home.Path);
         try
         {
-            // Two cache folders older than a week: one whose manifest Parse refuses, one with only its owner file.
+            // Two cache folders older than a week (Mono takes a folder's creation time from the older
+            // of its change and write times): one whose manifest Parse refuses, one with only its owner file.
             var folders = new[] { """{"version":"1.2.0"}""", null }.Select(manifest =>
             {
                 var folder = Directory.CreateDirectory(Path.Combine(UpdateFiles.CacheRoot, Guid.NewGuid().ToString("N"))).FullName;
