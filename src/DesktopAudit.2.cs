@@ -117,13 +117,14 @@ sealed class DesktopAudit : IDisposable
 
     async Task InitializeEngine(AppWindow window)
     {
-        // The engine and sky modules are imported once per window. A window is marked only after
-        // the import finishes, so a timed-out import is tried again on the next read.
+        // The engine and sky modules are imported once per window. A window is marked only once
+        // both modules are set, so an import that failed, timed out or is still loading is started
+        // again on the next read.
         if(initialized.Contains(window))return;
-        await window.Browser.CoreWebView2.ExecuteScriptAsync(
-            "Promise.all([import('./app.js'),import('./sky.js')]).then(([app,sky])=>{window.__evvezoAuditEngine=app.engine;window.__evvezoAuditSky=sky;});true"
+        var ready=await window.Browser.CoreWebView2.ExecuteScriptAsync(
+            "window.__evvezoAuditEngine&&window.__evvezoAuditSky?true:(Promise.all([import('./app.js'),import('./sky.js')]).then(([app,sky])=>{window.__evvezoAuditEngine=app.engine;window.__evvezoAuditSky=sky;}),false)"
         ).WaitAsync(TimeSpan.FromSeconds(3),stop.Token);
-        initialized.Add(window);
+        if(ready=="true")initialized.Add(window);
     }
     async Task<JsonElement?> ReadMetrics(AppWindow window)
     {

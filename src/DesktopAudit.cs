@@ -358,19 +358,18 @@ internal sealed class DesktopAudit : IDisposable
 
     private async Task InitializeEngine(AppWindow window)
     {
-        // A window is marked initialized only after the import script returns within 3 s. A
-        // timeout throws, so the next read tries again.
+        // A window is marked initialized only once the script finds both modules set. A timeout
+        // throws, and an import that failed or is still loading is started again, on the next read.
         if (initialized.Contains(window)) return;
         // The imports resolve asynchronously. Until they do, the snapshot script finds no engine
         // and returns null.
-        await window.Browser.CoreWebView2.ExecuteScriptAsync("""
-Promise.all([import("./app.js"), import("./sky.js")]).then(([app, sky]) => {
+        string ready = await window.Browser.CoreWebView2.ExecuteScriptAsync("""
+window.__evvezoAuditEngine && window.__evvezoAuditSky ? true : (Promise.all([import("./app.js"), import("./sky.js")]).then(([app, sky]) => {
   window.__evvezoAuditEngine = app.engine;
   window.__evvezoAuditSky = sky;
-});
-true
+}), false)
 """).WaitAsync(TimeSpan.FromSeconds(3), stop.Token);
-        initialized.Add(window);
+        if (ready == "true") initialized.Add(window);
     }
 
     private async Task<JsonElement?> ReadMetrics(AppWindow window)
