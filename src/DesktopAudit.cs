@@ -1,7 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
-using DisplaySurface = evveZo.Desktop.WindowKind;
 
 namespace evveZo.Desktop;
 
@@ -126,7 +125,7 @@ internal sealed class DesktopAudit : IDisposable
         try
         {
             await Task.Delay(LiveDelayMs, stop.Token);
-            AppWindow[] windows = [.. context.Wallpapers.Values.Where(w => w.Kind == DisplaySurface.Wallpaper && w.BrowserReady && !w.IsDisposed).Take(2)];
+            AppWindow[] windows = [.. context.Wallpapers.Values.Where(w => w.Kind == WindowKind.Wallpaper && w.BrowserReady && !w.IsDisposed).Take(2)];
             liveMonitorCount = windows.Length;
             if (windows.Length == 0)
             {
@@ -200,7 +199,7 @@ internal sealed class DesktopAudit : IDisposable
         {
             // The window may have been removed or disposed since the series selected it. Throwing
             // routes this through the same failure sample.
-            if (!Active || window.Kind != DisplaySurface.Wallpaper || window.IsDisposed || !window.BrowserReady || !context.Wallpapers.Values.Contains(window)) throw new InvalidOperationException();
+            if (!Active || window.Kind != WindowKind.Wallpaper || window.IsDisposed || !window.BrowserReady || !context.Wallpapers.Values.Contains(window)) throw new InvalidOperationException();
             Task<JsonElement?> metricsTask = ReadMetrics(window);
             Task<bool> imageTask = CaptureLiveImage(window, Path.Combine(captureDirectory, fileName));
             JsonElement? metrics = await metricsTask;
