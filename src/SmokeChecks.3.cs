@@ -1,5 +1,0 @@
-namespace evveZo.Desktop;
-
-internal static partial class SmokeChecks
-{
-}
