@@ -1,17 +1,7 @@
-using System.Diagnostics.CodeAnalysis;
-using System.Drawing.Text;
-using System.IO.Compression;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using Microsoft.Win32;
-using WinFormsTimer = System.Windows.Forms.Timer;
 namespace evveZo.Desktop;
 
 /// <summary>

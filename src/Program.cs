@@ -3,15 +3,7 @@ namespace evveZo.Desktop;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
-using System.Runtime.CompilerServices;
-using System.Runtime.Versioning;
-using System.Security.Cryptography;
 using System.Text.Json;
-using System.Text.Json.Serialization;
-
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
-
 
 internal static class Program
 {

@@ -1,14 +1,5 @@
-using System.Diagnostics.CodeAnalysis;
-using System.IO.Compression;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using Microsoft.Win32;
 namespace evveZo.Desktop;
 /// <summary>
 /// Update description from the manifest; Parse accepts only a strict form before any download
