@@ -165,9 +165,8 @@ internal partial class AppWindow : Form
     {
         // Reading Handle forces the native window to exist before WebView2 attaches to it.
         _ = Handle;
-        WebView2 view = Browser;
         CoreWebView2Environment environment = await Context.GetEnvironment();
-        await view.EnsureCoreWebView2Async(environment);
+        await Browser.EnsureCoreWebView2Async(environment);
         // The form can be disposed while the environment is created; continuing would touch a dead
         // control.
         if (IsDisposed || Disposing) return;
@@ -227,9 +226,9 @@ internal partial class AppWindow : Form
         // The bridge and the error collector run only in the top-level local document. Errors are
         // capped at 20 entries of 200 characters each.
         await core.AddScriptToExecuteOnDocumentCreatedAsync("if(window===window.top&&location.origin===" +
-            JsonSerializer.Serialize("https://desktop.evvezo.local") + "){window.evvezoNative={available:true,send:(action,data={})=>window.chrome.webview.postMessage({type:'native',action,...data})};window.__evvezoErrors=[];addEventListener('error',e=>{if(window.__evvezoErrors.length<20)window.__evvezoErrors.push(String(e.message||'Resource failed').slice(0,200));});addEventListener('unhandledrejection',e=>{if(window.__evvezoErrors.length<20)window.__evvezoErrors.push(String(e.reason?.message||e.reason).slice(0,200));});}");
+            JsonSerializer.Serialize(Program.Origin) + "){window.evvezoNative={available:true,send:(action,data={})=>window.chrome.webview.postMessage({type:'native',action,...data})};window.__evvezoErrors=[];addEventListener('error',e=>{if(window.__evvezoErrors.length<20)window.__evvezoErrors.push(String(e.message||'Resource failed').slice(0,200));});addEventListener('unhandledrejection',e=>{if(window.__evvezoErrors.length<20)window.__evvezoErrors.push(String(e.reason?.message||e.reason).slice(0,200));});}");
         if (Program.PointerAuditOutput != null) await core.AddScriptToExecuteOnDocumentCreatedAsync("if(window===window.top&&location.origin===" +
-            JsonSerializer.Serialize("https://desktop.evvezo.local") + "){for(const name of ['pointerdown','click','contextmenu'])document.addEventListener(name,e=>{if(!e.isTrusted)return;const t=e.target.closest?.('button,input,textarea,[id]')||e.target;chrome.webview.postMessage({type:'native',action:'pointerAudit',event:name,trusted:e.isTrusted,target:t.dataset?.widget||t.dataset?.signal||t.id||t.tagName});},true);}");
+            JsonSerializer.Serialize(Program.Origin) + "){for(const name of ['pointerdown','click','contextmenu'])document.addEventListener(name,e=>{if(!e.isTrusted)return;const t=e.target.closest?.('button,input,textarea,[id]')||e.target;chrome.webview.postMessage({type:'native',action:'pointerAudit',event:name,trusted:e.isTrusted,target:t.dataset?.widget||t.dataset?.signal||t.id||t.tagName});},true);}");
         // Continuations run asynchronously so awaiting code does not run inside the WebView2 event
         // callback.
         TaskCompletionSource ready = new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -246,7 +245,7 @@ internal partial class AppWindow : Form
             }
             else ready.TrySetException(new InvalidOperationException("Oberfläche nicht geladen: " + eventArguments.WebErrorStatus));
         };
-        core.Navigate("https://desktop.evvezo.local" + pagePath);
+        core.Navigate(Program.Origin + pagePath);
         // Initialization fails with a timeout if no navigation completes within 35 seconds.
         await ready.Task.WaitAsync(TimeSpan.FromSeconds(35));
     }
