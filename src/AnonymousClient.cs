@@ -340,18 +340,18 @@ internal sealed class AnonymousClient : IDisposable
     var effectsItem = item.GetProperty("effects");
     if (effectsItem.ValueKind != JsonValueKind.Array || effectsItem.GetArrayLength() > 6) return null;
     var effects = new List<object>();
-    foreach (var effective in effectsItem.EnumerateArray())
+    foreach (var effect in effectsItem.EnumerateArray())
     {
-      if (!Exact(effective, "kind", "zone", "at", "duration", "strength", "source")) return null;
-      var kindItem = effective.GetProperty("kind");
-      var sourceItem = effective.GetProperty("source");
+      if (!Exact(effect, "kind", "zone", "at", "duration", "strength", "source")) return null;
+      var kindItem = effect.GetProperty("kind");
+      var sourceItem = effect.GetProperty("source");
       if (kindItem.ValueKind != JsonValueKind.String || sourceItem.ValueKind != JsonValueKind.String ||
         kindItem.GetString() is not ("lanterns" or "courier" or "breeze" or "river" or "aurora" or "quiet")) return null;
       string source = sourceItem.GetString()!;
       if (source.Length != 16 || !source.All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f')) return null;
-      long zone = Number(effective, "zone"), at = Number(effective, "at"), duration = Number(effective, "duration");
+      long zone = Number(effect, "zone"), at = Number(effect, "at"), duration = Number(effect, "duration");
       // The latest start 1620 plus the longest duration 180 gives 1800.
-      if (zone is < 0 or > 11 || at is < 0 or > 1620 || duration is < 30 or > 180 || effective.GetProperty("strength").ValueKind != JsonValueKind.Number || !effective.GetProperty("strength").TryGetDouble(out double strength) || !double.IsFinite(strength) || strength is < 0.05 or > 0.35) return null;
+      if (zone is < 0 or > 11 || at is < 0 or > 1620 || duration is < 30 or > 180 || effect.GetProperty("strength").ValueKind != JsonValueKind.Number || !effect.GetProperty("strength").TryGetDouble(out double strength) || !double.IsFinite(strength) || strength is < 0.05 or > 0.35) return null;
       effects.Add(new { kind = kindItem.GetString()!, zone, at, duration, strength, source });
     }
     return new { version = 2, startsAt = starts, endsAt = ends, seed, effects };
