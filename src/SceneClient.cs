@@ -129,7 +129,7 @@ internal sealed class SceneClient : IDisposable
         if (due.Length > 0 && Now - due[0].ActivateAt < 3_600_000) return available[due[0].Id];
         var catalog = SceneManifest.Styles.Select(SceneSet.Builtin).Concat(due.OrderBy(scene => scene.Id, StringComparer.Ordinal).Select(scene => available[scene.Id])).ToArray();
         // The slot changes every 30 minutes: with 5 entries, Now / 1,800,000 = 7 picks index 2.
-        return catalog[(int)((Now / 1_800_000) % catalog.Length)];
+        return catalog[(int)((Now / SceneManifest.Interval) % catalog.Length)];
     }
 
     private async Task Refresh()
@@ -190,7 +190,7 @@ internal sealed class SceneClient : IDisposable
         // covers both.
         var activateAt = Now + 1_000;
         foreach (var window in windows) DesktopContext.Send(window, new { type = "scene-commit", revision, sceneId = candidate.SceneId, activateAt, transMs = 12000, sleeping = false });
-        previous = current; current = candidate; currentUntil = activateAt + 1_800_000;
+        previous = current; current = candidate; currentUntil = activateAt + SceneManifest.Interval;
         if (manifest?.Scenes.LastOrDefault(scene => scene.ActivateAt <= Now && available.ContainsKey(scene.Id))?.Id == candidate.SceneId) preferredRemote = candidate.SceneId;
         busyUntil = activateAt + 12_000;
         // Cleared only after a successful commit, so failed attempts keep forcing a resync.
