@@ -106,7 +106,7 @@ internal sealed record SceneManifest(long ServerTime, RemoteScene[] Scenes)
             // The aspect check allows 1% off 16:9. For example, 1920x1080 gives 1.7778 / 1.7778 -
             // 1 = 0. Since width and height are capped at 4096, the int casts below cannot
             // overflow.
-            if (!Hash(sha) || mime is not ("image/jpeg" or "image/png") || length is < 1 or > 16777216
+            if (!Hash(sha) || mime is not ("image/jpeg" or "image/png") || length is < 1 or > SceneCache.MaximumImageBytes
                 || width is < 1280 or > 4096 || height is < 720 or > 4096 || Math.Abs((double)width / height / (16.0 / 9.0) - 1) > 0.01)
                 throw new InvalidDataException("Ungültige Bildgrenzen.");
             scenes.Add(new(id, created + offset, activate + offset, style,

@@ -279,7 +279,7 @@ internal sealed class SceneCache
             deadline.Token);
         if (response.StatusCode != System.Net.HttpStatusCode.OK ||
             response.Content.Headers.ContentType?.MediaType != "application/json" ||
-            response.Content.Headers.ContentLength > 16 * 1024)
+            response.Content.Headers.ContentLength > SceneManifest.MaximumBytes)
         {
             throw new InvalidDataException("Ungültige Manifestantwort.");
         }
@@ -292,7 +292,7 @@ internal sealed class SceneCache
             if (read == 0) break;
             // The 16 KiB limit is enforced while reading as well, because Content-Length may be
             // absent or wrong.
-            if (output.Length + read > 16 * 1024) throw new InvalidDataException("Szenenmanifest zu groß.");
+            if (output.Length + read > SceneManifest.MaximumBytes) throw new InvalidDataException("Szenenmanifest zu groß.");
             output.Write(buffer, 0, read);
         }
         return SceneManifest.Parse(output.ToArray(), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), false);
@@ -306,7 +306,7 @@ internal sealed class SceneCache
             NoLinks(path);
             // Any failure, including a missing or oversized file, yields null, so a bad manifest
             // counts as no cached manifest.
-            if (new FileInfo(path).Length > 16 * 1024) return null;
+            if (new FileInfo(path).Length > SceneManifest.MaximumBytes) return null;
             return SceneManifest.Parse(File.ReadAllBytes(path), 0, true);
         }
         catch { return null; }
