@@ -20,7 +20,7 @@ internal sealed record UpdatePackage(string Version, string File, long Bytes, st
         string[] fields = root.EnumerateObject().Select(p => p.Name).ToArray();
         // Exactly the four expected keys are accepted; an extra, missing or renamed field is
         // rejected.
-        if (fields.Length != 4 || fields.Order(StringComparer.Ordinal).SequenceEqual(new[] { "bytes", "file", "sha256", "version" }, StringComparer.Ordinal) == false) throw new InvalidDataException("Ungültige Updatefelder.");
+        if (fields.Length != 4 || !fields.Order(StringComparer.Ordinal).SequenceEqual(new[] { "bytes", "file", "sha256", "version" }, StringComparer.Ordinal)) throw new InvalidDataException("Ungültige Updatefelder.");
         string version = root.GetProperty("version").GetString() ?? "";
         string file = root.GetProperty("file").GetString() ?? "";
         string hash = root.GetProperty("sha256").GetString() ?? "";
