@@ -99,7 +99,7 @@ internal sealed class DesktopAudit : IDisposable
             startupHook = context.WheelObserverActive,
             appVersion = typeof(Program).Assembly.GetName().Version?.ToString(3),
             appMvid = typeof(Program).Assembly.ManifestModule.ModuleVersionId.ToString("N"),
-            plannedCaptureMs = liveCapture ? LiveDurationMs : 90_000,
+            plannedCaptureMs = liveCapture ? LiveDurationMs : DesktopAuditLimits.DurationMs,
             captureDirectoryName = Path.GetFileName(captureDirectory),
             synthetic = false,
             background = false
@@ -274,7 +274,7 @@ internal sealed class DesktopAudit : IDisposable
     /// construction as inactive.
     /// </summary>
     private bool Active => !disposed && (liveCapture
-        ? Environment.TickCount64 >= started && Environment.TickCount64 - started < LiveDurationMs && records < 2048
+        ? Environment.TickCount64 >= started && Environment.TickCount64 - started < LiveDurationMs && records < DesktopAuditLimits.MaximumRecords
         : DesktopAuditLimits.Active(started, Environment.TickCount64, records));
 
     private void Write(object value)
