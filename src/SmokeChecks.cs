@@ -115,34 +115,34 @@ internal static class SmokeChecks
             foreach (var window in context.Wallpapers.Values)
                 _ = await Evaluate(window, "import('./app.js').then(module=>{window.__evvezoSmokeEngine=module.engine});true");
             await Task.Delay(80);
-            var topologyObservedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            context.ProbeWheelBridge(topologyObservedAt);
+            var probeSentAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            context.ProbeWheelBridge(probeSentAt);
             var wheelProbes = new List<object?>();
             foreach (var window in context.Wallpapers.Values)
             {
-                var topologyChanged = 1.0;
-                long topologyChangedAt = topologyObservedAt;
+                var viewScale = 1.0;
+                long viewScaleAt = probeSentAt;
                 var evaluated = DateTimeOffset.UtcNow;
                 // This polls until the renderer reports a view scale above 1.00001, or until 500
                 // ms of native time have passed since the probe was sent. The elapsed time is
                 // judged by the renderer's own Date.now, so the probe passes only if the renderer
                 // saw the change in under 500 ms.
-                while (evaluated.ToUnixTimeMilliseconds() - topologyObservedAt < 500)
+                while (evaluated.ToUnixTimeMilliseconds() - probeSentAt < 500)
                 {
                     var probe = await Evaluate(window, "({scale:window.__evvezoSmokeEngine.viewScale,at:Date.now()})");
                     using var probeState = JsonDocument.Parse(probe);
-                    topologyChanged = probeState.RootElement.GetProperty("scale").GetDouble();
-                    topologyChangedAt = (long)probeState.RootElement.GetProperty("at").GetDouble();
-                    if (topologyChanged > 1.00001)
+                    viewScale = probeState.RootElement.GetProperty("scale").GetDouble();
+                    viewScaleAt = (long)probeState.RootElement.GetProperty("at").GetDouble();
+                    if (viewScale > 1.00001)
                         break;
                     await Task.Delay(20);
                     evaluated = DateTimeOffset.UtcNow;
                 }
                 // If the loop ran out of time, the last sample still holds a scale of 1 or less,
                 // or an old timestamp, so either condition fails the probe.
-                if (topologyChanged <= 1.00001 || topologyChangedAt - topologyObservedAt >= 500)
+                if (viewScale <= 1.00001 || viewScaleAt - probeSentAt >= 500)
                     throw new Exception("Mausrad-Bridge erreicht einen Renderer nicht innerhalb 500 ms.");
-                wheelProbes.Add(new { observedAfterMs = topologyChangedAt - topologyObservedAt, scaleAfter = topologyChanged });
+                wheelProbes.Add(new { observedAfterMs = viewScaleAt - probeSentAt, scaleAfter = viewScale });
             }
             result["wheelBridgeProbe"] = new { unavailableWebViewStartsHook = false, rendererReceivesUntouchedDelta = false, observations = wheelProbes };
             var trayMetrics = await Evaluate(context.Flyout,
@@ -384,16 +384,16 @@ internal static class SmokeChecks
             {
                 var wallpaperParent = NativeMethods.GetParent(context.Wallpaper.Handle);
                 var dockParent = NativeMethods.GetParent(context.Dock.Handle);
-                var aboveDesktopIcons = NativeMethods.IsBehindDesktopIcons(wallpaperParent);
+                var behindDesktopIcons = NativeMethods.IsBehindDesktopIcons(wallpaperParent);
                 result["desktop"] = new
                 {
                     childOfVisibleHost = wallpaperParent == context.Wallpaper.DesktopHost && wallpaperParent != 0,
-                    behindIcons = aboveDesktopIcons,
+                    behindIcons = behindDesktopIcons,
                     dockAttached = dockParent == NativeMethods.FindIconHost() && dockParent != 0
                 };
                 // The wallpaper must have a parent behind the desktop icons, and the dock must be
                 // parented to the icon host. A handle of 0 means no parent.
-                if (wallpaperParent == 0 || !aboveDesktopIcons || dockParent == 0 || dockParent != NativeMethods.FindIconHost())
+                if (wallpaperParent == 0 || !behindDesktopIcons || dockParent == 0 || dockParent != NativeMethods.FindIconHost())
                     throw new Exception("Desktop-Einbettung ist nicht korrekt.");
                 var monitors = new List<object?>();
                 long? sharedAmbientEpochMs = null;
