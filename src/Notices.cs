@@ -45,7 +45,7 @@ internal sealed class NoticeClient : IDisposable {
         response.EnsureSuccessStatusCode();
         // A missing Content-Length passes here and is caught by the loop's byte count.
         if (response.Content.Headers.ContentType?.MediaType != "application/json"
-            || response.Content.Headers.ContentLength is > 32768)
+            || response.Content.Headers.ContentLength is > NoticeProtocol.MaximumBytes)
             throw new InvalidDataException("Ungültige Nachrichtenantwort.");
         using Stream source = await response.Content.ReadAsStreamAsync(cancellation);
         using var output = new MemoryStream();
@@ -53,7 +53,7 @@ internal sealed class NoticeClient : IDisposable {
         while ((count = await source.ReadAsync(buffer, cancellation)) != 0) {
             // The check runs before each write, so the limit holds even when Content-Length is
             // missing or wrong. A reply of exactly 32768 bytes is accepted.
-            if (output.Length + count > 32768) throw new InvalidDataException("Nachrichtenantwort zu groß.");
+            if (output.Length + count > NoticeProtocol.MaximumBytes) throw new InvalidDataException("Nachrichtenantwort zu groß.");
             output.Write(buffer, 0, count);
         }
         return output.ToArray();
