@@ -333,7 +333,7 @@ internal sealed class DesktopAudit : IDisposable
     {
         if (!Program.TestMode) return;
         Write(new { kind = "synthetic-bridge-probe", at, background = false, synthetic = false });
-        BeforeAcceptedWheel(new DesktopWheel(Point.Empty, 120, false, at, 0, true, false));
+        BeforeAcceptedWheel(new DesktopWheel(Point.Empty, DesktopWheelPolicy.WheelDelta, false, at, 0, true, false));
     }
 
     private async Task WheelSequence(int number, long origin, long eventAt)
