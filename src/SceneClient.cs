@@ -52,7 +52,7 @@ internal sealed class SceneClient : IDisposable
     /// Adds the offset from AnonymousClient so ActivateAt values compare on the same clock.
     /// </summary>
     private long Now => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + anonymous.ClockOffset;
-    internal object Status => new { scene = current.SceneId, torii = current.CacheFile is null ? "builtin" : "cached", preparing = preparing?.SceneId };
+    internal object Status => new { scene = current.SceneId, kind = current.CacheFile is null ? "builtin" : "cached", preparing = preparing?.SceneId };
 
     internal async Task Start()
     {
