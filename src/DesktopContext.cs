@@ -112,8 +112,8 @@ internal sealed class DesktopContext : ApplicationContext
         tray.MouseClick += (_, e) => { if (e.Button is MouseButtons.Left or MouseButtons.Right) ShowTray(); };
         timer.Tick += (_, _) => Tick();
         pointerTimer.Tick += (_, _) => BroadcastPointer();
-        Microsoft.Win32.SystemEvents.DisplaySettingsChanged += DisplayChanged;
-        Microsoft.Win32.SystemEvents.SessionSwitch += SessionChanged;
+        SystemEvents.DisplaySettingsChanged += DisplayChanged;
+        SystemEvents.SessionSwitch += SessionChanged;
         if (!Program.TestMode && !Program.DockQa) RefreshStartupPath();
         // Deferred through the message loop so that Initialize's awaits run after the constructor
         // has returned.
@@ -1082,8 +1082,8 @@ internal sealed class DesktopContext : ApplicationContext
         try { desktopIcons.Dispose(); }
         catch (Exception ex) { Program.Log(ex); }
         dockMenu?.Dispose();
-        Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= DisplayChanged;
-        Microsoft.Win32.SystemEvents.SessionSwitch -= SessionChanged;
+        SystemEvents.DisplaySettingsChanged -= DisplayChanged;
+        SystemEvents.SessionSwitch -= SessionChanged;
         anonymous.Dispose();
         if (!preparedUpdate)
         {
